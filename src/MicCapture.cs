@@ -43,7 +43,7 @@ namespace ProximityVoice
         /// <summary>
         /// One frame's byte count: FrameSamples mono samples at two bytes each.
         /// </summary>
-        private static readonly int BytesPerFrame = VoiceProtocol.FrameSamples * BytesPerSample;
+        private static readonly int BytesPerFrame = VoiceConfig.FrameSamples * BytesPerSample;
         /// <summary>
         /// When full, the oldest frame is dropped so the queue holds the most recent audio.
         /// </summary>
@@ -72,7 +72,7 @@ namespace ProximityVoice
             _wave = new WaveInEvent
             {
                 DeviceNumber = ResolveDevice(VoiceConfig.MicDevice.Value),
-                WaveFormat = new WaveFormat(VoiceProtocol.SampleRate, 16, 1),
+                WaveFormat = new WaveFormat(VoiceConfig.SampleRate, 16, 1),
                 BufferMilliseconds = 40
             };
             _wave.DataAvailable += OnData;
@@ -121,8 +121,8 @@ namespace ProximityVoice
             int consumed = 0;
             while (_accumLen - consumed >= BytesPerFrame)
             {
-                short[] frame = new short[VoiceProtocol.FrameSamples];
-                for (int i = 0; i < VoiceProtocol.FrameSamples; i++)
+                short[] frame = new short[VoiceConfig.FrameSamples];
+                for (int i = 0; i < VoiceConfig.FrameSamples; i++)
                 {
                     int bp = consumed + i * BytesPerSample;
                     // Little-endian pcm16: low byte first, then the high byte shifted up and

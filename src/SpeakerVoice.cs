@@ -17,7 +17,7 @@ namespace ProximityVoice
         /// <summary>
         /// At 48 kHz this is 96000 samples, which is also the streaming clip length.
         /// </summary>
-        private readonly int _ringSize = VoiceProtocol.SampleRate * RingSeconds;
+        private readonly int _ringSize = VoiceConfig.SampleRate * RingSeconds;
         private readonly object _lock = new object();
         private int _writeIdx;
         private int _readIdx;
@@ -43,7 +43,7 @@ namespace ProximityVoice
             _source.loop = true;
             // A looping streaming clip keeps pulling data through OnPcmRead indefinitely, so the
             // source never stops on its own.
-            _source.clip = AudioClip.Create("PV_Stream_" + speakerId, _ringSize, 1, VoiceProtocol.SampleRate, true,
+            _source.clip = AudioClip.Create("PV_Stream_" + speakerId, _ringSize, 1, VoiceConfig.SampleRate, true,
                 OnPcmRead);
             _source.Play();
         }

@@ -12,8 +12,8 @@ namespace ProximityVoice
         private AudioClip _clip;
         private string _device;
         private int _readPos;
-        private readonly float[] _scratch = new float[VoiceProtocol.FrameSamples];
-        private readonly List<float> _accum = new List<float>(VoiceProtocol.FrameSamples * 2);
+        private readonly float[] _scratch = new float[VoiceConfig.FrameSamples];
+        private readonly List<float> _accum = new List<float>(VoiceConfig.FrameSamples * 2);
 
         /// <summary>
         /// Running means a clip exists, so a Start that found no device leaves capture off and it
@@ -31,7 +31,7 @@ namespace ProximityVoice
                 return;
             }
             // The clip is a one-second ring: 48000 samples that Unity overwrites as it loops.
-            _clip = Microphone.Start(_device, loop: true, lengthSec: ClipSeconds, frequency: VoiceProtocol.SampleRate);
+            _clip = Microphone.Start(_device, loop: true, lengthSec: ClipSeconds, frequency: VoiceConfig.SampleRate);
             _readPos = 0;
             _accum.Clear();
         }
@@ -65,11 +65,11 @@ namespace ProximityVoice
             _readPos = pos;
 
             // Slice full frames; keep the remainder for the next call (no sample loss across polls).
-            while (_accum.Count >= VoiceProtocol.FrameSamples)
+            while (_accum.Count >= VoiceConfig.FrameSamples)
             {
-                short[] frame = new short[VoiceProtocol.FrameSamples];
-                for (int i = 0; i < VoiceProtocol.FrameSamples; i++) frame[i] = FloatToPcm(_accum[i]);
-                _accum.RemoveRange(0, VoiceProtocol.FrameSamples);
+                short[] frame = new short[VoiceConfig.FrameSamples];
+                for (int i = 0; i < VoiceConfig.FrameSamples; i++) frame[i] = FloatToPcm(_accum[i]);
+                _accum.RemoveRange(0, VoiceConfig.FrameSamples);
                 frames.Add(frame);
             }
         }

@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using Concentus;
+using ProximityVoice;
+using StandIn;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ProximityVoice.Tests;
+
+// Each test starts the plugin as the mod loader does, on a fresh stand-in engine and its own config folder.
+public abstract class HostTest : IDisposable
+{
+    protected readonly string Dir = Directory.CreateTempSubdirectory("pv").FullName;
+    private readonly StringWriter _log = new();
+    private readonly TextWriter _console = Console.Out;
+
+    protected HostTest()
+    {
+        Engine.Reset();
+        Paths.ConfigPath = Dir;
+        Console.SetOut(_log);
+    }
+
+    protected string Log => _log.ToString();
+    protected string CfgPath => Path.Combine(Dir, Plugin.PluginGUID + ".cfg");
+
+    protected static Plugin Load() => (Plugin)Loader.LoadPlugins(typeof(Plugin).Assembly).Single();
+
+    // A client (session 2, server peer 1) or listen server (session 1) with its local player, plugin loaded.
+    protected static Player StartSession(bool server = false, long id = 2)
+    {
+        Session.Start(server, id);
+        Player local = Session.SpawnPlayer(id, Vector3.zero, true);
+        Load();
+        return local;
+    }
+
+    protected static void Frames(int count, float seconds = 0.02f)
+    {
+        for (int i = 0; i < count; i++) Engine.Frame(seconds);
+    }
+
+    protected static float[] Tone(float amplitude, float seconds, float hz = 440f) =>
+        Enumerable.Range(0, (int)(seconds * 48000)).Select(i => amplitude * MathF.Sin(2f * MathF.PI * hz * i / 48000f)).ToArray();
+
+    protected static List<Session.Packet> Sent(string name) => Session.Sent.Where(p => p.Name == name).ToList();
+
+    protected static byte[] EncodeTone(float amplitude)
+    {
+        var enc = OpusCodecFactory.CreateEncoder(48000, 1, Concentus.Enums.OpusApplication.OPUS_APPLICATION_VOIP);
+        var pcm = Tone(amplitude, 0.02f).Select(f => (short)(f * 32767)).ToArray();
+        var buf = new byte[1275];
+        return buf.Take(enc.Encode(pcm, 960, buf, buf.Length)).ToArray();
+    }
+
+    protected static ZPackage Up(Vector3 pos, byte[] opus)
+    {
+        var pkg = new ZPackage();
+        pkg.Write(pos.x); pkg.Write(pos.y); pkg.Write(pos.z); pkg.Write(opus);
+        return new ZPackage(pkg.GetArray());
+    }
+
+    protected static ZPackage Down(long speaker, Vector3 pos, byte[] opus)
+    {
+        var pkg = new ZPackage();
+        pkg.Write(speaker); pkg.Write(pos.x); pkg.Write(pos.y); pkg.Write(pos.z); pkg.Write(opus);
+        return new ZPackage(pkg.GetArray());
+    }
+
+    // Decodes frames in order and gives the best normalized correlation with the reference at any delay.
+    protected static float Likeness(IEnumerable<byte[]> frames, float[] reference)
+    {
+        var dec = OpusCodecFactory.CreateDecoder(48000, 1);
+        var pcm = new List<float>();
+        var buf = new short[960];
+        foreach (var f in frames) pcm.AddRange(buf.Take(dec.Decode(f, buf, 960, false)).Select(s => s / 32768f));
+        return Likeness(pcm, reference);
+    }
+
+    protected static float Likeness(IList<float> heard, float[] reference)
+    {
+        float best = 0f;
+        int n = Math.Min(heard.Count - 1200, reference.Length);
+        for (int lag = 0; lag < 1200; lag++)
+        {
+            double xy = 0, xx = 0, yy = 0;
+            for (int i = 0; i < n; i++)
+            {
+                xy += heard[i + lag] * reference[i]; xx += heard[i + lag] * heard[i + lag]; yy += reference[i] * reference[i];
+            }
+            best = Math.Max(best, (float)(xy / Math.Sqrt(xx * yy + 1e-12)));
+        }
+        return best;
+    }
+
+    public void Dispose()
+    {
+        Engine.Reset();
+        Console.SetOut(_console);
+        Directory.Delete(Dir, true);
+    }
+}
