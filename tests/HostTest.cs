@@ -24,6 +24,7 @@ public abstract class HostTest : IDisposable
     {
         Engine.Reset();
         Paths.ConfigPath = Dir;
+        Engine.AudioOut = null;
         Console.SetOut(_log);
     }
 
@@ -33,10 +34,10 @@ public abstract class HostTest : IDisposable
     protected static Plugin Load() => (Plugin)Loader.LoadPlugins(typeof(Plugin).Assembly).Single();
 
     // A client (session 2, server peer 1) or listen server (session 1) with its local player, plugin loaded.
-    protected static Player StartSession(bool server = false, long id = 2)
+    protected static Player StartSession(bool server = false, long id = 2, Vector3 pos = default)
     {
         Session.Start(server, id);
-        Player local = Session.SpawnPlayer(id, Vector3.zero, true);
+        Player local = Session.SpawnPlayer(id, pos, true);
         Load();
         return local;
     }
@@ -58,6 +59,17 @@ public abstract class HostTest : IDisposable
         var buf = new byte[1275];
         return buf.Take(enc.Encode(pcm, 960, buf, buf.Length)).ToArray();
     }
+
+    // A PV_Up or PV_Down as it went on the wire: the speaker id (PV_Down only), the position, the frame.
+    protected static (long id, Vector3 pos, byte[] opus) Read(Session.Packet packet)
+    {
+        var pkg = new ZPackage(packet.Data);
+        long id = packet.Name == "PV_Down" ? pkg.ReadLong() : 0;
+        return (id, new Vector3(pkg.ReadSingle(), pkg.ReadSingle(), pkg.ReadSingle()), pkg.ReadByteArray());
+    }
+
+    protected static AudioSource Speaker(long id) =>
+        Resources.FindObjectsOfTypeAll<AudioSource>().SingleOrDefault(s => s.name == "PV_Speaker_" + id);
 
     protected static ZPackage Up(Vector3 pos, byte[] opus)
     {
