@@ -238,12 +238,12 @@ public class VoicePathTests : HostTest
         var frames = new System.Collections.Generic.List<short[]>();
         for (int i = 0; i < 120; i++)
         {
-            Engine.Frame(0.025f);
+            Engine.Frame(0.027f); // 1296 samples: reads straddle the 1 s ring's end
             mic.PollFrames(frames);
         }
 
         short[] got = frames.SelectMany(f => f).ToArray();
-        Assert.Equal(150 * 960, got.Length);
-        Assert.Equal(input.Concat(new float[24000]).Select(f => (short)Math.Round(f * 32767f)), got);
+        Assert.Equal(162 * 960, got.Length);
+        Assert.Equal(input.Concat(new float[35520]).Select(f => (short)Math.Round(f * 32767f)), got);
     }
 }
