@@ -52,13 +52,19 @@ public abstract class HostTest : IDisposable
 
     protected static List<Session.Packet> Sent(string name) => Session.Sent.Where(p => p.Name == name).ToList();
 
-    protected static byte[] EncodeTone(float amplitude)
+    // Encodes 20 ms frames of pcm with one encoder, as a speaker's client does.
+    protected static List<byte[]> Encode(float[] pcm)
     {
         var enc = OpusCodecFactory.CreateEncoder(48000, 1, Concentus.Enums.OpusApplication.OPUS_APPLICATION_VOIP);
-        var pcm = Tone(amplitude, 0.02f).Select(f => (short)(f * 32767)).ToArray();
         var buf = new byte[1275];
-        return buf.Take(enc.Encode(pcm, 960, buf, buf.Length)).ToArray();
+        return Enumerable.Range(0, pcm.Length / 960).Select(f =>
+        {
+            short[] frame = pcm.Skip(f * 960).Take(960).Select(x => (short)(x * 32767)).ToArray();
+            return buf.Take(enc.Encode(frame, 960, buf, buf.Length)).ToArray();
+        }).ToList();
     }
+
+    protected static byte[] EncodeTone(float amplitude) => Encode(Tone(amplitude, 0.02f))[0];
 
     // A PV_Up or PV_Down as it went on the wire: the speaker id (PV_Down only), the position, the frame.
     protected static (long id, Vector3 pos, byte[] opus) Read(Session.Packet packet)

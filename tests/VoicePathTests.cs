@@ -127,13 +127,7 @@ public class VoicePathTests : HostTest
         VoiceConfig.Volume.Value = 0.5f;
         Frames(1);
         float[] voice = Tone(0.2f, 0.4f);
-        var enc = Concentus.OpusCodecFactory.CreateEncoder(48000, 1, Concentus.Enums.OpusApplication.OPUS_APPLICATION_VOIP);
-        var buf = new byte[1275];
-        for (int f = 0; f < 20; f++)
-        {
-            short[] pcm = voice.Skip(f * 960).Take(960).Select(x => (short)(x * 32767)).ToArray();
-            Session.Deliver(1, "PV_Down", Down(5, new Vector3(3f, 0f, 4f), buf.Take(enc.Encode(pcm, 960, buf, buf.Length)).ToArray()));
-        }
+        foreach (byte[] frame in Encode(voice)) Session.Deliver(1, "PV_Down", Down(5, new Vector3(3f, 0f, 4f), frame));
 
         Frames(25);
         AudioSource source = Speaker(5);
