@@ -38,21 +38,16 @@ namespace StandIn
             Live.RemoveAll(o => o.m_Destroyed);
         }
 
-        // Destroys every object (writing pending audio) and clears the stand-in's statics; time goes on.
+        // Destroys every object (writing pending audio; the game's instances and players clear themselves in
+        // OnDestroy) and clears the stand-in's other statics; time goes on.
         public static void Reset()
         {
             foreach (var go in Live.OfType<GameObject>().Where(g => g.transform.m_Parent == null).ToArray()) Object.Destroy(go);
             foreach (var o in Live) o.m_Destroyed = true;
             Live.Clear();
-            Player.m_localPlayer = null;
-            Player.s_players.Clear();
             ZInput.s_held.Clear();
-            ZNet.instance = null;
             ZRoutedRpc.instance = null;
-            MessageHud.instance = null;
-            Hud.instance = null;
             Hud.UserHidden = false;
-            Settings.instance = null;
             Utils.s_mainCamera = null;
             Session.Id = 0;
             Session.Sent.Clear();
