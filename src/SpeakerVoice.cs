@@ -11,6 +11,7 @@ namespace ProximityVoice
 
         private readonly GameObject _go;
         private readonly AudioSource _source;
+        private readonly AudioClip _clip;
         private readonly VoiceDecoder _decoder = new VoiceDecoder();
 
         private readonly float[] _ring;
@@ -43,8 +44,8 @@ namespace ProximityVoice
             _source.loop = true;
             // A looping streaming clip keeps pulling data through OnPcmRead indefinitely, so the
             // source never stops on its own.
-            _source.clip = AudioClip.Create("PV_Stream_" + speakerId, _ringSize, 1, VoiceConfig.SampleRate, true,
-                OnPcmRead);
+            _source.clip = _clip = AudioClip.Create("PV_Stream_" + speakerId, _ringSize, 1, VoiceConfig.SampleRate,
+                true, OnPcmRead);
             _source.Play();
         }
 
@@ -115,6 +116,8 @@ namespace ProximityVoice
             // Guarded because the GameObject may already be gone after a scene or shutdown
             // teardown.
             if (_go != null) Object.Destroy(_go);
+            // The streaming clip is an asset of its own and does not go with the GameObject.
+            Object.Destroy(_clip);
         }
     }
 }

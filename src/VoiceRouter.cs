@@ -197,7 +197,14 @@ namespace ProximityVoice
         {
             // SECURITY: strict read; malformed/hostile payloads are ignored.
             // The embedded speakerId is DATA - it only selects the speaker
-            // object and is never used to bypass filtering.
+            // object and is never used to bypass filtering. Only the server
+            // relays voice down, so a frame routed from any other peer is dropped.
+            ZNetPeer server = ZNet.instance == null ? null : ZNet.instance.GetServerPeer();
+            if (server == null || sender != server.m_uid)
+            {
+                return;
+            }
+
             long speakerId;
             Vector3 pos;
             byte[] opus;

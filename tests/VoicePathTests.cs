@@ -115,17 +115,21 @@ public class VoicePathTests : HostTest
 
         for (int i = 0; i < 80; i++) Session.Deliver(22, "PV_Up", Up(Origin, opus));
         Assert.Equal(75, Session.Sent.Count);
-        Frames(50);
+        // A little over one second refills 50 tokens, clear of the float clock's rounding.
+        Engine.Frame(1.01f);
         for (int i = 0; i < 80; i++) Session.Deliver(22, "PV_Up", Up(Origin, opus));
         Assert.Equal(75 + 50, Session.Sent.Count);
     }
 
     [Fact]
-    public void Hearing_PlaysTheDecodedVoiceScaledByVolume_ThenDropsASilentSpeaker()
+    public void Hearing_PlaysTheDecodedVoiceFromTheServerScaledByVolume_ThenDropsASilentSpeaker()
     {
         StartSession();
         VoiceConfig.Volume.Value = 0.5f;
         Frames(1);
+        // Routed straight from another client, not relayed by the server.
+        Session.Deliver(3, "PV_Down", Down(9, Origin, EncodeTone(0.2f)));
+        Assert.Null(Speaker(9));
         float[] voice = Tone(0.2f, 0.4f);
         foreach (byte[] frame in Encode(voice)) Session.Deliver(1, "PV_Down", Down(5, new Vector3(3f, 0f, 4f), frame));
 
