@@ -2,9 +2,6 @@ using System;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using BepInEx;
-using BepInEx.Configuration;
-using ProximityVoice;
 
 namespace ProximityVoice
 {
