@@ -50,15 +50,15 @@ namespace ProximityVoice
             int pos = Microphone.GetPosition(_device);
             if (pos < 0) return;
 
-            // fresh holds the clip length, used as the ring size for wraparound.
-            int fresh = _clip.samples;
+            // The clip is the ring, so its length is the ring size for wraparound.
+            int ringSize = _clip.samples;
             int avail = pos - _readPos;
             // A negative difference means the write head wrapped past the end of the ring.
-            if (avail < 0) avail += fresh;
+            if (avail < 0) avail += ringSize;
             if (avail <= 0) return;
 
             // Read the contiguous segment(s) into the accumulator.
-            int first = Mathf.Min(avail, fresh - _readPos);
+            int first = Mathf.Min(avail, ringSize - _readPos);
             AppendFromClip(_readPos, first);
             // A wrapped span is read in two pieces: tail of the clip, then from index 0.
             if (avail > first) AppendFromClip(0, avail - first);

@@ -66,7 +66,7 @@ namespace ProximityVoice
 
         // ---- HUD: mic level indicator ----
         public static ConfigEntry<float> HudX;        // px margin from the left screen edge
-        public static ConfigEntry<float> HudBottom;   // pixels up from the vertical screen centre (+ = up) of the mic indicator
+        public static ConfigEntry<float> HudOffsetY;  // pixels up from the vertical screen centre (+ = up) of the mic indicator
         public static ConfigEntry<float> HudScale;    // size multiplier
         /// <summary>Show the old screen-space mic bar. Off by default now that a speech icon above the head
         /// covers "am I talking".</summary>
@@ -143,7 +143,7 @@ namespace ProximityVoice
             cfg.Remove(oldGate.Definition);
 
             HudX = cfg.Bind("HUD", "MicIndicatorMarginX", 24f, "Distance in pixels from the left screen edge to the mic level indicator.");
-            HudBottom = cfg.Bind("HUD", "MicIndicatorOffsetY", 0f, "Vertical offset in pixels of the mic level indicator from the screen centre (positive = up, negative = down).");
+            HudOffsetY = cfg.Bind("HUD", "MicIndicatorOffsetY", 0f, "Vertical offset in pixels of the mic level indicator from the screen centre (positive = up, negative = down).");
             HudScale = cfg.Bind("HUD", "MicIndicatorScale", 2f, "Size multiplier for the mic level indicator.");
             ScreenIndicator = cfg.Bind("HUD", "ScreenIndicator", false, "Show the old mic indicator at the left screen edge, visible only to you. Off by default now that a speech icon appears over your character's head.");
             HeadIcon = cfg.Bind("HUD", "HeadIcon", true, "Show a speech icon floating over the head of anyone who is talking — yourself included — so everyone nearby can see who is speaking.");

@@ -194,11 +194,11 @@ public class VoiceHud : MonoBehaviour
         float s = Mathf.Max(0.1f, VoiceConfig.HudScale.Value);
         Vector2 sz = new Vector2(W * s, H * s);
         _micRoot = NewRect("ProximityVoice_Mic", _overlayRoot, sz);
-        // Anchored at the middle of the left screen edge, so HudBottom moves the icon up or down
-        // from mid-height, not from the bottom.
+        // Anchored at the middle of the left screen edge, so HudOffsetY moves the icon up or down
+        // from mid-height.
         _micRoot.anchorMax = _micRoot.anchorMin = new Vector2(0f, 0.5f);
         _micRoot.pivot = new Vector2(0f, 0.5f);
-        _micRoot.anchoredPosition = new Vector2(VoiceConfig.HudX.Value, VoiceConfig.HudBottom.Value);
+        _micRoot.anchoredPosition = new Vector2(VoiceConfig.HudX.Value, VoiceConfig.HudOffsetY.Value);
 
         _micBody = NewFill("Body", _micRoot, _bodySprite, new Color(1f, 1f, 1f, 0.95f));
         _micWaves = new Image[_waveSprites.Length];
