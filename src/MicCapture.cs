@@ -72,7 +72,7 @@ namespace ProximityVoice
             _wave = new WaveInEvent
             {
                 DeviceNumber = ResolveDevice(VoiceConfig.MicDevice.Value),
-                WaveFormat = new WaveFormat(VoiceConfig.SampleRate, 16, 1),
+                WaveFormat = new WaveFormat(VoiceConfig.SampleRate, 16, VoiceConfig.Channels),
                 BufferMilliseconds = 40
             };
             _wave.DataAvailable += OnData;

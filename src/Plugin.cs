@@ -119,7 +119,7 @@ namespace ProximityVoice
                 _mic.PollFrames(_frameBuf);
                 // Client-side mic gain: scale before both the level meter and the encoder, so the gate,
                 // the settings bar and the transmitted voice all see the same (possibly boosted) signal.
-                ApplyMicGain(_frameBuf, VoiceConfig.MicGain.Value * 10f);
+                ApplyMicGain(_frameBuf, VoiceConfig.MicGain.Value * VoiceConfig.MicGainScale);
                 foreach (var frame in _frameBuf)
                     foreach (var s in frame)
                     {

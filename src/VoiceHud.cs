@@ -147,8 +147,8 @@ public class VoiceHud : MonoBehaviour
             {
                 // The meter spans -40 dB to 0 dB; a level of -20 dB fills half of it, and anything
                 // below -40 or above 0 is pinned to an end.
-                float lvlFrac = Mathf.Clamp01(Mathf.InverseLerp(-40f, 0f, _calDb));
-                float thrFrac = Mathf.Clamp01(Mathf.InverseLerp(-40f, 0f, _calThr));
+                float lvlFrac = Mathf.Clamp01(Mathf.InverseLerp(VoiceConfig.MeterFloorDb, 0f, _calDb));
+                float thrFrac = Mathf.Clamp01(Mathf.InverseLerp(VoiceConfig.MeterFloorDb, 0f, _calThr));
                 _calPanel.fill.fillAmount = lvlFrac;
                 _calPanel.fill.color = _calGate ? GreenLvl : GreyLvl;
                 SetMarker(_calPanel, thrFrac);
@@ -166,8 +166,8 @@ public class VoiceHud : MonoBehaviour
             if (showGain)
             {
                 // The gain bar spans 0.1x to 3.0x, so a gain of 1.0x fills about 31% of it.
-                float gainFrac = Mathf.Clamp01(Mathf.InverseLerp(0.1f, 3.0f, _gainVal));
-                float levelFrac = Mathf.Clamp01(Mathf.InverseLerp(-40f, 0f, _gainDb));
+                float gainFrac = Mathf.Clamp01(Mathf.InverseLerp(VoiceConfig.MicGainMin, VoiceConfig.MicGainMax, _gainVal));
+                float levelFrac = Mathf.Clamp01(Mathf.InverseLerp(VoiceConfig.MeterFloorDb, 0f, _gainDb));
                 _gainPanel.fill.fillAmount = gainFrac;
                 _gainPanel.fill.color = Blue;
                 SetMarker(_gainPanel, levelFrac);

@@ -367,7 +367,7 @@ namespace ProximityVoice
             public bool Allow(long senderPeerId)
             {
                 float now = Time.realtimeSinceStartup;
-                float minInterval = Mathf.Max(0.02f, 0.02f);
+                float minInterval = VoiceConfig.FrameMs / 1000f;
                 float fillRate = 1f / minInterval;
                 // With minInterval 0.02 s, fillRate is 50 tokens per second and capacity is max(3,
                 // 50 * 1.5) = 75. A sender can burst 75 frames and then holds steady at 50 per

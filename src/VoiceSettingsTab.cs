@@ -141,7 +141,7 @@ namespace ProximityVoice
                 // Maps a level from -40 dB to 0 dB onto the bar. For example, -10 dB gives
                 // InverseLerp of 0.75, so the bar is three quarters full; anything at or below -40
                 // dB shows empty.
-                _meterFill.fillAmount = Mathf.Clamp01(Mathf.InverseLerp(-40f, 0f, db));
+                _meterFill.fillAmount = Mathf.Clamp01(Mathf.InverseLerp(VoiceConfig.MeterFloorDb, 0f, db));
 
                 // The colour follows the plugin's live gate state, not a comparison made here, so
                 // the bar turns green exactly when audio is being sent.
@@ -151,7 +151,7 @@ namespace ProximityVoice
                     // Uses the same -40 to 0 dB range as the fill so the marker lines up with the
                     // bar. For example, a threshold of -20 dBFS puts the marker at half the track
                     // width.
-                    float frac = Mathf.Clamp01(Mathf.InverseLerp(-40f, 0f, VoiceConfig.NoiseGateDbfs));
+                    float frac = Mathf.Clamp01(Mathf.InverseLerp(VoiceConfig.MeterFloorDb, 0f, VoiceConfig.NoiseGateDbfs));
                     var p = _meterMarker.transform as RectTransform;
                     // The marker is anchored to the track's left edge, so track width times the
                     // fraction is its x position.
@@ -253,7 +253,7 @@ namespace ProximityVoice
             var keyNow = VoiceConfig.PushToTalkKey.Value;
             _keyLabel = ButtonRow(content, "Talk key", keyNow.ToString(), BeginCapture);
 
-            _gain = SliderRow(content, "Mic gain", 0.1f, 3.0f, VoiceConfig.MicGain.Value, out _gainValue, v =>
+            _gain = SliderRow(content, "Mic gain", VoiceConfig.MicGainMin, VoiceConfig.MicGainMax, VoiceConfig.MicGain.Value, out _gainValue, v =>
             {
                 VoiceConfig.MicGain.Value = v;
                 _gainValue.text = v.ToString("0.0") + "x";
@@ -264,7 +264,7 @@ namespace ProximityVoice
 
             // The slider runs from 0 to 40 and is shown as dB; the meter reads the threshold from
             // NoiseGateDbfs.
-            _gate = SliderRow(content, "Noise gate", 0f, 40f, VoiceConfig.NoiseGate.Value, out _gateValue, v =>
+            _gate = SliderRow(content, "Noise gate", VoiceConfig.NoiseGateMin, VoiceConfig.NoiseGateMax, VoiceConfig.NoiseGate.Value, out _gateValue, v =>
             {
                 VoiceConfig.NoiseGate.Value = v;
                 _gateValue.text = GateText(v);
