@@ -465,7 +465,7 @@ public class VoiceHud : MonoBehaviour
         // All the speaker sprites are built together, so a body sprite means the wave sprites
         // exist too.
         if (_bodySprite != null) return;
-        _bodySprite = ToSprite(Build((x, y) => IsBody(x, y)));
+        _bodySprite = ToSprite(Build(IsBody));
         _waveSprites = new Sprite[WaveRadius.Length];
         for (int k = 0; k < _waveSprites.Length; k++)
         {

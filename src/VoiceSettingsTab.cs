@@ -152,10 +152,9 @@ namespace ProximityVoice
                     // bar. For example, a threshold of -20 dBFS puts the marker at half the track
                     // width.
                     float frac = Mathf.Clamp01(Mathf.InverseLerp(VoiceConfig.MeterFloorDb, 0f, VoiceConfig.NoiseGateDbfs));
-                    var p = _meterMarker.transform as RectTransform;
                     // The marker is anchored to the track's left edge, so track width times the
                     // fraction is its x position.
-                    p.anchoredPosition = new Vector2(_meterTrack.rect.width * frac, 0f);
+                    _meterMarker.rectTransform.anchoredPosition = new Vector2(_meterTrack.rect.width * frac, 0f);
                 }
             }
         }
@@ -250,8 +249,7 @@ namespace ProximityVoice
                 _modeLabel.text = VoiceConfig.Mode.Value.ToString();
             });
 
-            var keyNow = VoiceConfig.PushToTalkKey.Value;
-            _keyLabel = ButtonRow(content, "Talk key", keyNow.ToString(), BeginCapture);
+            _keyLabel = ButtonRow(content, "Talk key", VoiceConfig.PushToTalkKey.Value.ToString(), BeginCapture);
 
             _gain = SliderRow(content, "Mic gain", VoiceConfig.MicGainMin, VoiceConfig.MicGainMax, VoiceConfig.MicGain.Value, out _gainValue, v =>
             {
@@ -341,8 +339,7 @@ namespace ProximityVoice
         private Slider SliderRow(Transform parent, string label, float min, float max, float value,
             out TMP_Text valueText, Action<float> onChanged)
         {
-            TMP_Text lt;
-            var row = Row(parent, label, out lt);
+            var row = Row(parent, label, out _);
 
             var slider = NewSlider(row, min, max, value);
             var sle = slider.gameObject.AddComponent<LayoutElement>();
@@ -354,14 +351,13 @@ namespace ProximityVoice
 
             // The listener is added after the initial value is set, so creating the slider does
             // not write back into config.
-            slider.onValueChanged.AddListener(new UnityEngine.Events.UnityAction<float>(v => onChanged(v)));
+            slider.onValueChanged.AddListener(v => onChanged(v));
             return slider;
         }
 
         private TMP_Text ButtonRow(Transform parent, string label, string buttonText, Action onClick)
         {
-            TMP_Text lt;
-            var row = Row(parent, label, out lt);
+            var row = Row(parent, label, out _);
 
             var go = new GameObject("Button", typeof(RectTransform), typeof(CanvasRenderer), typeof(Image), typeof(Button));
             var rt = (RectTransform)go.transform;
@@ -378,14 +374,13 @@ namespace ProximityVoice
 
             var btn = go.GetComponent<Button>();
             btn.targetGraphic = img;
-            btn.onClick.AddListener(new UnityEngine.Events.UnityAction(() => onClick()));
+            btn.onClick.AddListener(() => onClick());
             return tText;
         }
 
         private Toggle ToggleRow(Transform parent, string label, bool value, Action<bool> onChanged)
         {
-            TMP_Text lt;
-            var row = Row(parent, label, out lt);
+            var row = Row(parent, label, out _);
 
             var go = new GameObject("Toggle", typeof(RectTransform), typeof(CanvasRenderer), typeof(Image), typeof(Toggle));
             var rt = (RectTransform)go.transform;
@@ -409,14 +404,13 @@ namespace ProximityVoice
             toggle.isOn = value;
             // The listener is added after isOn is set, so the initial state does not fire
             // onChanged.
-            toggle.onValueChanged.AddListener(new UnityEngine.Events.UnityAction<bool>(v => onChanged(v)));
+            toggle.onValueChanged.AddListener(v => onChanged(v));
             return toggle;
         }
 
         private void MeterRow(Transform parent, string label)
         {
-            TMP_Text lt;
-            var row = Row(parent, label, out lt);
+            var row = Row(parent, label, out _);
 
             // The track is kept because Update needs its current width to place the gate marker.
             _meterTrack = NewRect("Track", row);
@@ -474,7 +468,7 @@ namespace ProximityVoice
         private TMP_Text NewText(Transform parent, string text, float size, Color color, TextAlignmentOptions align)
         {
             var go = new GameObject("Text", typeof(RectTransform));
-            ((RectTransform)go.transform).SetParent(parent, false);
+            go.transform.SetParent(parent, false);
             var t = go.AddComponent<TextMeshProUGUI>();
             if (_font != null) t.font = _font;
             t.text = text;
